@@ -51,7 +51,7 @@ namespace elkcollect.Helper
                         // The id combines asset tag, source system and the timestamp to the
                         // minute, so a rerun within the same minute overwrites that document
                         // rather than adding a duplicate.
-                        IIndexResponse searchResponse = _elk.Index((object)doc,
+                        IndexResponse searchResponse = _elk.Index((object)doc,
                             i => i.Index("ueb-metrics-" + _date.ToString("yyyy.MM")).Id(asset_tag + "_backupcopy_capacity_" + row.system_name + "_" + _date.ToString("yyyy.MM.dd_HH.mm"))
                         );
                         if (!searchResponse.IsValid)

@@ -33,7 +33,7 @@ namespace elkcollect.Helper
                 dynamic rs = strResJobs.Content.ReadAsAsync<ExpandoObject> ().Result;
                 if(Extensions.HasAttr(rs, "data"))
                 foreach (var j in rs.data) {
-                        Func<IndexDescriptor<dynamic>, IIndexRequest> selectorJobs = null;
+                        Func<IndexDescriptor<dynamic>, IIndexRequest<dynamic>> selectorJobs = null;
                         // On versions not starting with "9." only replication jobs are indexed.
                         if (bSkip && j.type != "replication") continue;
                         j.asset_tag = asset_tag;
