@@ -38,9 +38,9 @@ namespace elkcollect.Helper
 
                 long backup_db_id = -1;
                 var job_id = job.id;
-                // A missing or non-numeric id makes this conversion throw; both ids then become
-                // -1, and backup_db_id stays -1 so the failure lookup below is skipped.
-                try { backup_db_id = job.id; }
+                // A missing or non-numeric backup_id makes this conversion throw; both ids then
+                // become -1, and backup_db_id stays -1 so the failure lookup below is skipped.
+                try { backup_db_id = job.backup_id; }
                 catch { job.id = -1; job.backup_id = -1; }
                 // Reading a missing member throws, so this supplies "unknown" for the document id.
                 try { string asset_name = job.asset_name; }
