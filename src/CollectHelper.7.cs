@@ -65,7 +65,6 @@ namespace elkcollect.Helper
                         string my_content = JsonConvert.SerializeObject(item)
                             ;
                        
-                        Console.WriteLine(my_content.ToString());
                         string password_value = "{\"password\":\"PASSWORD_HASH_PLACEHOLDER\"}";
                         // The comparison is on the exact serialized text, so a different key
                         // order, spacing or an extra column counts as a mismatch.

@@ -120,7 +120,12 @@ namespace elkcollect.Tests
             Program.Main(new[] { "report", "replication_config", "bpdb", "select hostname, asset_tag from bp.target_replication_config" });
             Assert.Contains("dr-target", (string)Doc("ueb-reports", "UEB0001_replication_config")["content"]);
 
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
             Program.Main(new[] { "report", "ui_password", "bpdb", "select 'PASSWORD_HASH_PLACEHOLDER' as password union all select 'other'" });
+            Console.SetOut(console);
+            Assert.DoesNotContain("PASSWORD_HASH_PLACEHOLDER", output.ToString());
             Assert.Equal("True", (string)Doc("ueb-reports", "UEB0001_1ui_password")["content"]);
             Assert.Equal("False", (string)Doc("ueb-reports", "UEB0001_2ui_password")["content"]);
         }
