@@ -33,7 +33,6 @@ namespace elkcollect.Helper
                 dynamic rs = strResJobs.Content.ReadAsAsync<ExpandoObject> ().Result;
                 if(Extensions.HasAttr(rs, "data"))
                 foreach (var j in rs.data) {
-                        Func<IndexDescriptor<dynamic>, IIndexRequest<dynamic>> selectorJobs = null;
                         // On versions not starting with "9." only replication jobs are indexed.
                         if (bSkip && j.type != "replication") continue;
                         j.asset_tag = asset_tag;
@@ -89,9 +88,9 @@ namespace elkcollect.Helper
                         // after the main document was accepted.
                         if (indexResponse.IsValid && !String.IsNullOrEmpty(errmsg)) {
                             j.bpserver_log = errmsg;
-                            indexResponse = _elk.Index((object)j, selectorJobs ?? (selectorJobs = i => i
+                            indexResponse = _elk.Index((object)j, i => i
                                                    .Index("ueb-backup_logs-" + _date.ToString("yyyy.MM"))
-                                                   .Id(id)));
+                                                   .Id(id));
                             if (!indexResponse.IsValid)
                                 DebugConsole (indexResponse, j, System.Reflection.MethodBase.GetCurrentMethod().Name);
                         }
