@@ -81,7 +81,7 @@ namespace elkcollect.Helper
                 string index = "ueb-backups-" + _date.ToString("yyyy.MM");
                 // Uses job_id, read before the -1 fallback, so the document id keeps the
                 // appliance's value. Reindexing the same job overwrites the earlier document.
-                string id = $"{asset_tag + "_"}{job.asset_name}_{start_time}_{job_id}";
+                string id = $"{asset_tag}_{job.asset_name}_{start_time}_{job_id}";
                 var res = _elk.Index((object)job, i => i.Index(index).Id(id));
 
                 if (!res.IsValid)

@@ -62,13 +62,12 @@ namespace elkcollect.Helper
                     {
                         Console.WriteLine(SQLdata.Count);
                         dynamic contentobj1 = new ExpandoObject();
-                        string my_content = JsonConvert.SerializeObject(item)
-                            ;
+                        string my_content = JsonConvert.SerializeObject(item);
                        
                         string password_value = "{\"password\":\"PASSWORD_HASH_PLACEHOLDER\"}";
                         // The comparison is on the exact serialized text, so a different key
                         // order, spacing or an extra column counts as a mismatch.
-                        if (my_content.ToString() == password_value)
+                        if (my_content == password_value)
                         {
                             contentobj1.content = "True";
                         }
