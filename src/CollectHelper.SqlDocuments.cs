@@ -27,11 +27,9 @@ namespace elkcollect.Helper
                 string index = "ueb-metrics-" + _date.ToString("yyyy.MM");
                 foreach (dynamic _item in data)
                 {
-                    string id = Guid.NewGuid().ToString();
-                    // Overwrites the random GUID so the same backup run maps to one document id,
-                    // e.g. "A1_42_1700000000", and re-running the collection replaces it rather
-                    // than duplicating it.
-                    id = _item.asset_tag + "_" + _item.replication.backup_no + "_" + _item.replication.done_epoch;
+                    // The same backup run maps to one document id, e.g. "A1_42_1700000000", so
+                    // re-running the collection replaces it rather than duplicating it.
+                    string id = _item.asset_tag + "_" + _item.replication.backup_no + "_" + _item.replication.done_epoch;
                     object doc = _item;
                     bulk_des.Index<object>(i => i
                         .Document(doc)
