@@ -51,12 +51,12 @@ namespace elkcollect.Helper
                         // The id combines asset tag, source system and the timestamp to the
                         // minute, so a rerun within the same minute overwrites that document
                         // rather than adding a duplicate.
-                        IndexResponse searchResponse = _elk.Index((object)doc,
+                        IndexResponse indexResponse = _elk.Index((object)doc,
                             i => i.Index("ueb-metrics-" + _date.ToString("yyyy.MM")).Id(asset_tag + "_backupcopy_capacity_" + row.system_name + "_" + _date.ToString("yyyy.MM.dd_HH.mm"))
                         );
-                        if (!searchResponse.IsValid)
+                        if (!indexResponse.IsValid)
                         {
-                            DebugConsole(searchResponse, doc, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                            DebugConsole(indexResponse, doc, System.Reflection.MethodBase.GetCurrentMethod().Name);
                         }
                     }
                 }

@@ -27,13 +27,13 @@ namespace elkcollect.Helper
             .BasicAuthentication(user, password);           
             var client = new Nest.ElasticClient(settings);
             dynamic doc = new ExpandoObject();
-            var existsResponse = client.Ping();
+            var pingResponse = client.Ping();
             doc.asset_tag = asset_tag;
             doc.timestamp = _date;
 
             // An invalid ping response, including a connection failure, is stored as false rather
             // than thrown.
-            if (!existsResponse.IsValid)
+            if (!pingResponse.IsValid)
             {
                 doc.ping = false;
             }
