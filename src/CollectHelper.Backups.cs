@@ -28,11 +28,11 @@ namespace elkcollect.Helper
             }
             Console.WriteLine ("[*][ " + DateTime.Now.ToString () + " ] Indexing jobs history on ELK...");
             var startDate = _date.ToString ("MM/dd/yy");
-            var strResJobs = _httpClient.GetAsync ("api/jobs/history/?sid=1&showFlat=true&start_date="+startDate).Result;
-            if (strResJobs.IsSuccessStatusCode) {
-                dynamic rs = strResJobs.Content.ReadAsAsync<ExpandoObject> ().Result;
-                if(Extensions.HasAttr(rs, "data"))
-                foreach (var j in rs.data) {
+            var jobsResponse = _httpClient.GetAsync ("api/jobs/history/?sid=1&showFlat=true&start_date="+startDate).Result;
+            if (jobsResponse.IsSuccessStatusCode) {
+                dynamic history = jobsResponse.Content.ReadAsAsync<ExpandoObject> ().Result;
+                if(Extensions.HasAttr(history, "data"))
+                foreach (var j in history.data) {
                         // On versions not starting with "9." only replication jobs are indexed.
                         if (bSkip && j.type != "replication") continue;
                         j.asset_tag = asset_tag;
@@ -60,17 +60,17 @@ namespace elkcollect.Helper
                             j.timestamp = d.AddSeconds (j.sort_start_time);
                         } catch {
                         }
-                        string errmsg = null;
+                        string serverLog = null;
                         // Warning jobs get the backup output attached but no server log and no
                         // guid.
                         if (bid > -1 && (j.status == "Error" || j.status == "Failure" || j.status == "Warning")) {
-                            var strResBackup = _httpClient.GetAsync ("api/backups/?sid=1&bid="+bid).Result;
-                            if (strResBackup.IsSuccessStatusCode) {
-                                dynamic brs = strResBackup.Content.ReadAsAsync<ExpandoObject> ().Result;
-                                if(Extensions.HasAttr(brs, "BackupStatus")) {
-                                j.output = brs.BackupStatus[0].output;
+                            var backupResponse = _httpClient.GetAsync ("api/backups/?sid=1&bid="+bid).Result;
+                            if (backupResponse.IsSuccessStatusCode) {
+                                dynamic backups = backupResponse.Content.ReadAsAsync<ExpandoObject> ().Result;
+                                if(Extensions.HasAttr(backups, "BackupStatus")) {
+                                j.output = backups.BackupStatus[0].output;
                                 if(j.status == "Error" || j.status == "Failure") {
-                                    errmsg = GetBpBackupLog(j.output);
+                                    serverLog = GetBpBackupLog(j.output);
                                     j.guid = Guid.NewGuid().ToString ();
                                 }
                                 }
@@ -86,8 +86,8 @@ namespace elkcollect.Helper
                             DebugConsole (indexResponse, j, System.Reflection.MethodBase.GetCurrentMethod().Name);
                         // The log copy reuses the same id in the log index and is written only
                         // after the main document was accepted.
-                        if (indexResponse.IsValid && !String.IsNullOrEmpty(errmsg)) {
-                            j.bpserver_log = errmsg;
+                        if (indexResponse.IsValid && !String.IsNullOrEmpty(serverLog)) {
+                            j.bpserver_log = serverLog;
                             indexResponse = _elk.Index((object)j, i => i
                                                    .Index("ueb-backup_logs-" + _date.ToString("yyyy.MM"))
                                                    .Id(id));
