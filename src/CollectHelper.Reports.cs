@@ -61,37 +61,37 @@ namespace elkcollect.Helper
                     foreach(ExpandoObject item in SQLdata)
                     {
                         Console.WriteLine(SQLdata.Count);
-                        dynamic contentobj1 = new ExpandoObject();
-                        string my_content = JsonConvert.SerializeObject(item);
+                        dynamic rowobj = new ExpandoObject();
+                        string row_json = JsonConvert.SerializeObject(item);
                        
                         string password_value = "{\"password\":\"PASSWORD_HASH_PLACEHOLDER\"}";
                         // The comparison is on the exact serialized text, so a different key
                         // order, spacing or an extra column counts as a mismatch.
-                        if (my_content == password_value)
+                        if (row_json == password_value)
                         {
-                            contentobj1.content = "True";
+                            rowobj.content = "True";
                         }
                         else
                         {
-                            contentobj1.content = "False";
+                            rowobj.content = "False";
                         }
 
-                        contentobj1.asset_tag = asset_tag;
-                        contentobj1.type = query_name;
-                        contentobj1.timestamp = _date;
+                        rowobj.asset_tag = asset_tag;
+                        rowobj.type = query_name;
+                        rowobj.timestamp = _date;
                         // Here execution_time holds the row position starting at 0, not a
                         // duration.
-                        contentobj1.execution_time = counter;
+                        rowobj.execution_time = counter;
                         counter++;
 
-                        var indexResponse = _elk.Index((object)contentobj1, i => i
+                        var indexResponse = _elk.Index((object)rowobj, i => i
                          .Index("ueb-reports")
                          .Id(asset_tag+"_"+ counter+query_name)
                     );
 
                         if (!indexResponse.IsValid)
                         {
-                            DebugConsole(indexResponse, contentobj1, MethodBase.GetCurrentMethod().Name);
+                            DebugConsole(indexResponse, rowobj, MethodBase.GetCurrentMethod().Name);
                         }
                     }
 
