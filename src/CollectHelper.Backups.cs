@@ -5,10 +5,6 @@ using Newtonsoft.Json;
 using Npgsql;
 using System.Dynamic;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
-using Microsoft.CSharp;
 using Nest;
 
 namespace elkcollect.Helper

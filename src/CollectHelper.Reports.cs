@@ -1,4 +1,3 @@
-using elkcollect.Helper;
 using Nest;
 using Newtonsoft.Json;
 using Npgsql;
